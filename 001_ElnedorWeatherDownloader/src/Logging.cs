@@ -75,7 +75,7 @@ namespace Elnedor.WeatherDownloader
 
 		public static void WriteBytesToLogTimed ( int level, string message, byte [] bytes )
 		{
-			WriteLineToLog ( level, string.Format ( "{0} {1}", message, Cryptor.BytesToPrintableString( bytes ) ) );
+			WriteLineToLogTimed ( level, string.Format ( "{0} {1}", message, Cryptor.BytesToPrintableString( bytes ) ) );
 		}
 	}
 }

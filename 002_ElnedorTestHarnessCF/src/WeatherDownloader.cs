@@ -3,6 +3,7 @@ using System.IO;
 
 using AAD.Utility;
 using Threading = AAD.Utility.CF.Threading;
+using Diagnostics = System.Diagnostics;
 
 namespace ElnedorTestHarnessCF
 {

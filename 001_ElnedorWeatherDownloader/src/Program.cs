@@ -1,0 +1,10 @@
+namespace Elnedor.WeatherDownloader
+{
+	public class Program
+	{
+		static void Main ()
+		{
+			new DownloaderCacheManager ().HandleEvents ();
+		}
+	}
+}
