@@ -63,9 +63,15 @@ namespace Elnedor.WeatherDownloader
 				return lastUpdate;
 			}
 
-			lastUpdate = File.GetLastWriteTime ( files [ 0 ] );
+			string newestFile = files [ 0 ];
+			foreach ( string file in files )
+			{
+				if ( File.GetLastWriteTime ( file ) > File.GetLastWriteTime ( newestFile ) )
+					newestFile = file;
+			}
+			lastUpdate = File.GetLastWriteTime ( newestFile );
 
-			Logging.WriteLineToLogTimed ( Logging.C_LOGLEVEL_INFO, string.Format ( "GetCacheFolderLastUpdatedTime: {0} {1}", files [ 0 ], lastUpdate.ToString ("U") ) );
+			Logging.WriteLineToLogTimed ( Logging.C_LOGLEVEL_INFO, string.Format ( "GetCacheFolderLastUpdatedTime: {0} {1}", newestFile, lastUpdate.ToString ("U") ) );
 
 			return lastUpdate;
 		}

@@ -111,6 +111,7 @@ namespace ElnedorTestHarnessCF
             {
                 throw new Exception(string.Format("Error starting process: {0}", exefile));
             }
+            p.Close();
         }
 
         public void StopDownloader()

@@ -12,7 +12,7 @@ namespace Elnedor.WeatherDownloader.WOWeatherService
 
         public WeatherData()
         {
-            this.Url = "http://www.weatherfeed.example/service/weatherdata.asmx";
+            this.Url = "https://www.weatherfeed.example/service/weatherdata.asmx";
         }
 
         public ServiceCredentials ServiceCredentialsValue
