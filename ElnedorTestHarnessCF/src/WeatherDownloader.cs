@@ -56,7 +56,6 @@ namespace ElnedorTestHarnessCF
                 return Threading.EventWaitHandle.OpenExisting(eventName);
             }
             catch (FileNotFoundException) { }
-            catch { throw; }
             return null;
         }
 
