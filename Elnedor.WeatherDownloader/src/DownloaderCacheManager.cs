@@ -219,7 +219,7 @@ namespace Elnedor.WeatherDownloader
 		}
 
 		private delegate bool AppSettingTest ();
-		private void ProcessWM5EVent ( string aMessage, object aEventValue, AppSettingTest aConnectTypeAvailableToUse )
+		private void ProcessWM5Event ( string aMessage, object aEventValue, AppSettingTest aConnectTypeAvailableToUse )
 		{
 			// Need to do this if we receive a single event which
 			// is not actually to trigger get weather, i.e. GoingOff
@@ -271,17 +271,17 @@ namespace Elnedor.WeatherDownloader
 		//
 		private void notifyWiFi_Changed ( object sender, ChangeEventArgs args )
 		{
-			ProcessWM5EVent ( "WiFi", args.NewValue, new AppSettingTest ( this.UseNetwork ) );
+			ProcessWM5Event ( "WiFi", args.NewValue, new AppSettingTest ( this.UseNetwork ) );
 		}
 
 		private void notifyPhone_Changed ( object sender, ChangeEventArgs args )
 		{
-			ProcessWM5EVent ( "GPRS", args.NewValue, new AppSettingTest ( this.UsePhone ) );
+			ProcessWM5Event ( "GPRS", args.NewValue, new AppSettingTest ( this.UsePhone ) );
 		}
 
 		private void notifyCradle_Changed ( object sender, ChangeEventArgs args )
 		{
-			ProcessWM5EVent ( "Cradle", args.NewValue, new AppSettingTest ( this.UseCradle ) );
+			ProcessWM5Event ( "Cradle", args.NewValue, new AppSettingTest ( this.UseCradle ) );
 		}
 
 		//
