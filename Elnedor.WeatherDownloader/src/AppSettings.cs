@@ -44,7 +44,7 @@ namespace Elnedor.WeatherDownloader
 
 		public static int LogLevel
 		{
-			get { return int.Parse ( GetSetting ( "LogLevel", "2" ) ); }
+			get { return int.Parse ( GetSetting ( "LogLevel", Logging.C_LOGLEVEL_INFO.ToString () ) ); }
 		}
 
 		public static int CradleWaitSeconds
